@@ -289,26 +289,25 @@ namespace CustomActions
 
         public static void KillProcesses(String[] pnames)
         {
-            try
+            // Each kill has its own try. A failure, for example access denied or a process that
+            // has already exited, silently skips only that process.
+            foreach (String pname in pnames)
             {
-                // One try wraps every kill. The first failure, for example access denied or a
-                // process that has already exited, silently skips all the remaining processes and
-                // names.
-                foreach (String pname in pnames)
-                {
 
-                    // Names are matched without the ".exe" extension, and every running instance
-                    // is killed.
-                    foreach (var process in Process.GetProcessesByName(pname))
+                // Names are matched without the ".exe" extension, and every running instance
+                // is killed.
+                foreach (var process in Process.GetProcessesByName(pname))
+                {
+                    try
                     {
                         process.Kill();
                     }
-
+                    catch (Exception)
+                    {
+                        
+                    }
                 }
-            }
-            catch (Exception)
-            {
-                
+
             }
 
         }
