@@ -265,7 +265,7 @@ namespace CustomActions
         }
 
 
-        public static readonly string[] pnamesbowser = { "Jaltazo.Browser" };
+        public static readonly string[] pnamesbrowser = { "Jaltazo.Browser" };
 
         public static readonly string[] pnamesacad =
         {
@@ -283,7 +283,7 @@ namespace CustomActions
         [CustomAction]
         public static ActionResult Kill4Browser(Session session)
         {
-            KillProcesses(pnamesbowser);
+            KillProcesses(pnamesbrowser);
             return ActionResult.Success;
         }
 
